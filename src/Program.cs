@@ -334,7 +334,7 @@ internal static class Program {
         }
 
         process.WaitForExit();
-        if (stopThread != null) stopThread.Join(2000);
+        if (stopThread != null) stopThread.Join();
 
         if (!terminalSent) {
             if (signal.requested) {
@@ -346,6 +346,11 @@ internal static class Program {
         }
         } finally {
             if (process != null) process.Dispose();
+            try {
+                File.Delete(EbrcStopFile(jobId));
+                File.Delete(JobTempPath(jobId, ".xlsx"));
+            } catch (Exception) {
+            }
         }
     }
 
