@@ -184,8 +184,8 @@ internal static class Program {
     }
 
     private static void PostEvent(string kind, string jobId, string token, string eventJson) {
-        string url2 = ApiBase() + "/api/v1/helper/" + kind + "/jobs/" + Uri.EscapeDataString(jobId) + "/events";
-        Request("POST", url2, token, eventJson, 180);
+        string url = ApiBase() + "/api/v1/helper/" + kind + "/jobs/" + Uri.EscapeDataString(jobId) + "/events";
+        Request("POST", url, token, eventJson, 180);
     }
 
     private static bool IsTerminalLine(string text) {
@@ -431,8 +431,8 @@ internal static class Program {
             }
         }
         string json = "{\"path\":\"" + chosen.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
-        string url2 = ApiBase() + "/api/v1/helper/folder-picks/" + Uri.EscapeDataString(jobId);
-        Request("POST", url2, token, json, 30);
+        string url = ApiBase() + "/api/v1/helper/folder-picks/" + Uri.EscapeDataString(jobId);
+        Request("POST", url, token, json, 30);
     }
 
     [STAThread]
