@@ -206,7 +206,7 @@ internal static class Program {
         }
     }
 
-    private static void PostStopped(string kind, string jobId, string token, string message) {
+    private static void PostFatal(string kind, string jobId, string token, string message) {
         string safe = (message ?? "The bot stopped unexpectedly.").Replace("\\", " ").Replace("\"", "'").Replace("\r", " ").Replace("\n", " ");
         if (safe.Length > 180) safe = safe.Substring(0, 180);
         TryPostEvent(kind, jobId, token, "{\"type\":\"fatal\",\"message\":\"" + safe + "\"}");
@@ -341,7 +341,7 @@ internal static class Program {
                 TryPostEvent(kind, jobId, token,
                     "{\"type\":\"stopped\",\"message\":\"Processing stopped. Drafts that were not finished stay on Draft e-BRC.\"}");
             } else {
-                PostStopped(kind, jobId, token, "The bot stopped unexpectedly (exit " + process.ExitCode + ").");
+                PostFatal(kind, jobId, token, "The bot stopped unexpectedly (exit " + process.ExitCode + ").");
             }
         }
         } finally {
@@ -459,7 +459,7 @@ internal static class Program {
             }
         } catch (Exception ex) {
             if (kind != "folder" && jobId.Length > 0 && token.Length > 0) {
-                PostStopped(kind, jobId, token, "The bot stopped unexpectedly. " + ex.Message);
+                PostFatal(kind, jobId, token, "The bot stopped unexpectedly. " + ex.Message);
             }
             Tell(ex.Message);
             return 1;
