@@ -102,8 +102,7 @@ internal static class Program {
         try {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(subkey)) {
                 if (key == null) return;
-                object current = key.GetValue("AutoLaunchProtocolsFromOrigins");
-                string currentText = current as string;
+                string currentText = key.GetValue("AutoLaunchProtocolsFromOrigins") as string;
                 key.SetValue(
                     "AutoLaunchProtocolsFromOrigins",
                     MergeAutoLaunch(currentText),
@@ -123,8 +122,7 @@ internal static class Program {
         jobId = "";
         token = "";
         kind = "irm";
-        string uri = (arg ?? "").Trim();
-        string trimmed = uri.Trim('"');
+        string trimmed = (arg ?? "").Trim().Trim('"');
         if (!trimmed.StartsWith("irmaestro:", StringComparison.OrdinalIgnoreCase)) return false;
         int q = trimmed.IndexOf('?');
         if (q < 0) return false;
@@ -389,7 +387,7 @@ internal static class Program {
         StopSignal signal) {
         while (!process.HasExited) {
             if (!PollStop(kind, jobId, token)) {
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 continue;
             }
 
