@@ -266,7 +266,7 @@ internal static class Program {
     }
 
     private static void RunJob(string kind, string jobId, string token) {
-        // 1) Pull payload from the server.
+        // Pull the payload from the server.
         string jobUrl = ApiBase() + "/api/v1/helper/" + kind + "/jobs/" + Uri.EscapeDataString(jobId);
         string jobJson = Request("GET", jobUrl, token, null, 120);
         var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -284,7 +284,7 @@ internal static class Program {
 
         string stdinJson = PreparePayload(jobId, payload);
 
-        // 2) Bundled console bot
+        // Bundled console bot
         string runner = RunnerPath();
         if (runner == null) {
             PostEvent(kind, jobId, token, "{\"type\":\"fatal\",\"message\":\"The bot is not installed next to the Helper on this PC.\"}");
